@@ -5,6 +5,6 @@ internal static class ApplicationConfiguration
         System.Windows.Forms.Application.EnableVisualStyles();
         // This must come before the first window is made, or it throws.
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-        System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.PerMonitorV2);
+        // Per-monitor DPI awareness (PerMonitorV2) is set in App.config, where net48 reads it.
     }
 }

@@ -59,13 +59,13 @@ internal sealed partial class MainForm : Form
         Icon = AppIcon;
         // The size and place are what the user left the window at.
         StartPosition = FormStartPosition.Manual;
-        // The minimum is 720×480 at 96 DPI, scaled to the monitor. For example, at 144 DPI it is
+        // The minimum is 720×480 at 96 DPI, scaled to the screen. For example, at 144 DPI it is
         // 1080×720.
-        MinimumSize = new Size((int)(720 * DeviceDpi / 96f), (int)(480 * DeviceDpi / 96f));
+        MinimumSize = new Size((int)(720 * ScreenDpi / 96f), (int)(480 * ScreenDpi / 96f));
         placementFile = Path.Combine(licenseFolder, "window.json");
         WindowPlacement? remembered = WindowPlacement.Load(placementFile);
         // Remembered bounds are used exactly as saved.
-        Bounds = remembered?.Bounds ?? StartBounds(DeviceDpi / 96f);
+        Bounds = remembered?.Bounds ?? StartBounds(ScreenDpi / 96f);
         openMaximized = remembered?.Maximized ?? false;
         // Filling the screen is part of the window, not instead of it: the size is
         // kept, and un-maximising goes back to it rather than to a default one.
@@ -177,7 +177,7 @@ internal sealed partial class MainForm : Form
         int height = (int)(area.Height * 0.9);
         // For example, a 1920×1040 working area at scale 1 gives 1728 clamped to 1600 wide, and
         // 936 high. That is placed at left 160, top 52.
-        int width = Math.Clamp((int)(area.Width * 0.9), (int)(1300 * scale), (int)(1600 * scale));
+        int width = Math.Min(Math.Max((int)(area.Width * 0.9), (int)(1300 * scale)), (int)(1600 * scale));
         // The clamp's lower limit can exceed a small screen. For example, 1280 wide clamps to 1300
         // and is cut back to 1280.
         width = Math.Min(width, area.Width);
@@ -194,6 +194,15 @@ internal sealed partial class MainForm : Form
         ?? throw new InvalidOperationException($"Missing embedded resource {name}.");
 
     internal static readonly Icon AppIcon = Icon.ExtractAssociatedIcon(Application.ExecutablePath)!;
+
+    /// <summary>The screen's DPI, read once. Mono's Windows Forms has no Control.DeviceDpi.</summary>
+    internal static readonly int ScreenDpi = ReadScreenDpi();
+
+    private static int ReadScreenDpi()
+    {
+        using Graphics screen = Graphics.FromHwnd(IntPtr.Zero);
+        return (int)screen.DpiX;
+    }
 
     /// <summary>
     /// Only these extensions are served; any other gets a 404 even when embedded. Lookup ignores
@@ -390,6 +399,25 @@ internal sealed partial class MainForm : Form
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
         }
+    }
+
+    /// <summary>Prints the page to a temporary PDF with the page's print settings. The path of
+    /// the file, or null when it could not be made.</summary>
+    private async Task<string?> SavePreviewAsync()
+    {
+        string path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".pdf");
+        try
+        {
+            if (await webView.CoreWebView2.PrintToPdfAsync(path, PagePrintSettings()))
+            {
+                return path;
+            }
+        }
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or System.Runtime.InteropServices.COMException)
+        {
+        }
+        DeleteQuietly(path);
+        return null;
     }
 
     private async Task<string> PrintAsync(string id)

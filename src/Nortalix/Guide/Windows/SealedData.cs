@@ -28,25 +28,35 @@ internal static class SealedData
         try
         {
             for (int i = 0; i < key.Length; i++) key[i] = (byte)(PartA[i] ^ PartB[i]);
-            ReadOnlySpan<byte> iv = bytes.AsSpan(4, 16);
-            ReadOnlySpan<byte> tag = bytes.AsSpan(20, 32);
-            ReadOnlySpan<byte> ciphertext = bytes.AsSpan(52);
+            byte[] iv = bytes.Skip(4).Take(16).ToArray();
+            byte[] tag = bytes.Skip(20).Take(32).ToArray();
+            const int ciphertext = 52;
 
-            Span<byte> expected = stackalloc byte[32];
-            using (var hmac = IncrementalHash.CreateHMAC(HashAlgorithmName.SHA256, key.AsSpan(32, 32)))
+            byte[] expected;
+            using (var hmac = new HMACSHA256(key.Skip(32).Take(32).ToArray()))
             {
-                hmac.AppendData(bytes, 0, 20);
-                hmac.AppendData(ciphertext);
-                hmac.GetHashAndReset(expected);
+                hmac.TransformBlock(bytes, 0, 20, null, 0);
+                hmac.TransformFinalBlock(bytes, ciphertext, bytes.Length - ciphertext);
+                expected = hmac.Hash;
             }
-            if (!CryptographicOperations.FixedTimeEquals(expected, tag))
+            // Compared in fixed time: every byte is looked at, whichever differs.
+            int difference = 0;
+            for (int i = 0; i < tag.Length; i++) difference |= expected[i] ^ tag[i];
+            if (difference != 0)
             {
                 throw new InvalidDataException($"{resource} has been changed or damaged.");
             }
 
             using var aes = Aes.Create();
-            aes.Key = key[..32];
-            byte[] compressed = aes.DecryptCbc(ciphertext, iv, PaddingMode.PKCS7);
+            aes.Key = key.Take(32).ToArray();
+            aes.IV = iv;
+            aes.Mode = CipherMode.CBC;
+            aes.Padding = PaddingMode.PKCS7;
+            byte[] compressed;
+            using (ICryptoTransform decryptor = aes.CreateDecryptor())
+            {
+                compressed = decryptor.TransformFinalBlock(bytes, ciphertext, bytes.Length - ciphertext);
+            }
 
             var plain = new MemoryStream();
             using (var gz = new System.IO.Compression.GZipStream(new MemoryStream(compressed), System.IO.Compression.CompressionMode.Decompress))
@@ -58,7 +68,7 @@ internal static class SealedData
         }
         finally
         {
-            CryptographicOperations.ZeroMemory(key);
+            Array.Clear(key, 0, key.Length);
         }
     }
 

@@ -60,7 +60,7 @@ internal sealed class SplashForm : Form
         DoubleBuffered = true;
         Opacity = 0;
 
-        float dpi = DeviceDpi / 96f;
+        float dpi = MainForm.ScreenDpi / 96f;
         ClientSize = new Size((int)(BaseWidth * dpi), (int)(BaseHeight * dpi));
 
         timer.Tick += (_, _) => Step();
@@ -106,8 +106,9 @@ internal sealed class SplashForm : Form
     {
         try
         {
-            using Icon? icon = Icon.ExtractIcon(Application.ExecutablePath, 0, 256);
-            return icon?.ToBitmap();
+            using Icon? icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
+            using Icon? large = icon == null ? null : new Icon(icon, 256, 256);
+            return large?.ToBitmap();
         }
         catch (Exception exception) when (exception is ArgumentException or System.IO.IOException or ExternalException)
         {
@@ -136,7 +137,7 @@ internal sealed class SplashForm : Form
         DwmSetWindowAttribute(Handle, DWMWA_WINDOW_CORNER_PREFERENCE, ref preference, sizeof(int));
     }
 
-    private float S(float v) => v * DeviceDpi / 96f;
+    private float S(float v) => v * MainForm.ScreenDpi / 96f;
 
     private Rectangle BarBounds() => new(0, ClientSize.Height - (int)Math.Ceiling(S(4)),
         ClientSize.Width, (int)Math.Ceiling(S(4)));
