@@ -6,9 +6,9 @@ using System.Text.RegularExpressions;
 
 namespace Microsoft.Web.WebView2.Core;
 
+/// <summary>Never thrown: the stand-in needs no runtime.</summary>
 public class WebView2RuntimeNotFoundException : Exception
 {
-    public WebView2RuntimeNotFoundException(string message) : base(message) { }
 }
 
 public class CoreWebView2Environment

@@ -5,28 +5,28 @@ namespace Microsoft.Web.WebView2.Core;
 
 public class CoreWebView2Settings
 {
-    public bool AreDefaultContextMenusEnabled { get; set; } = true;
-    public bool AreBrowserAcceleratorKeysEnabled { get; set; } = true;
-    public bool IsStatusBarEnabled { get; set; } = true;
+    public bool AreDefaultContextMenusEnabled { get; set; }
+    public bool AreBrowserAcceleratorKeysEnabled { get; set; }
+    public bool IsStatusBarEnabled { get; set; }
     public bool IsPasswordAutosaveEnabled { get; set; }
-    public bool IsGeneralAutofillEnabled { get; set; } = true;
-    public bool AreDevToolsEnabled { get; set; } = true;
+    public bool IsGeneralAutofillEnabled { get; set; }
+    public bool AreDevToolsEnabled { get; set; }
     public CoreWebView2PdfToolbarItems HiddenPdfToolbarItems { get; set; }
 }
 
 public class CoreWebView2PrintSettings
 {
-    public bool ShouldPrintHeaderAndFooter { get; set; } = true;
+    public bool ShouldPrintHeaderAndFooter { get; set; }
     public bool ShouldPrintBackgrounds { get; set; }
     public CoreWebView2PrintOrientation Orientation { get; set; }
-    public double PageWidth { get; set; } = 8.5;
-    public double PageHeight { get; set; } = 11;
-    public double MarginTop { get; set; } = 1;
-    public double MarginBottom { get; set; } = 1;
-    public double MarginLeft { get; set; } = 1;
-    public double MarginRight { get; set; } = 1;
+    public double PageWidth { get; set; }
+    public double PageHeight { get; set; }
+    public double MarginTop { get; set; }
+    public double MarginBottom { get; set; }
+    public double MarginLeft { get; set; }
+    public double MarginRight { get; set; }
     public string PrinterName { get; set; }
-    public int Copies { get; set; } = 1;
+    public int Copies { get; set; }
     public CoreWebView2PrintCollation Collation { get; set; }
 }
 
