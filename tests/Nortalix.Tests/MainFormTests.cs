@@ -50,6 +50,13 @@ public sealed class MainFormTests : IDisposable
     }
 
     [Fact]
+    public void TheProgramRunsTheWindowOnASingleThreadedApartment()
+    {
+        // The runtime starts Main on a single-threaded apartment only where [STAThread] asks for it.
+        Assert.True(typeof(Host).Assembly.EntryPoint!.IsDefined(typeof(STAThreadAttribute), false));
+    }
+
+    [Fact]
     public void TheStartPageAndWhatItLinksAreServed()
     {
         Run((form, core) =>
